@@ -27,8 +27,8 @@ namespace Nordetra.Parsing
         /// <summary>
         /// The namespace of the serialization schema
         /// </summary>
-        /// <value>'http://nordetra.example/pioneer/items'</value>
-        public const string Namespace = "http://nordetra.example/pioneer/items";
+        /// <value>'http://nordetra.com/pioneer/items'</value>
+        public const string Namespace = "http://nordetra.com/pioneer/items";
 
         /// <summary>
         /// The name of the 'format' attribute
