@@ -88,15 +88,14 @@ namespace Nordetra.Parsing
             byte[] buffer = new byte[_boundaryBytes.Length];
             if (_len == -1)
             {
-                // A short first read, for example from a network stream, leaves _len below the
-                // boundary length and ends the message at once without yielding those bytes.
-                _len = _innerStream.Read(buffer, 0, buffer.Length);
+                // The window is filled until it is full or the inner stream ends, so short reads,
+                // for example from a network stream, do not end the message.
+                _len = _innerStream.ReadAtLeast(buffer, buffer.Length, false);
                 _pos = _len;
             }
 
-            // A message that starts with the boundary, or an inner stream shorter than the
-            // boundary, yields no bytes.
-            if (_len != buffer.Length || areEqual(buffer, _boundaryBytes))
+            // A message that starts with the boundary yields no bytes.
+            if (_len == buffer.Length && areEqual(buffer, _boundaryBytes))
             {
                 yield break;
             }
@@ -112,15 +111,20 @@ namespace Nordetra.Parsing
                 // The displaced byte is yielded before the match test, so the last byte before the
                 // boundary is still returned.
                 yield return old;
+                _pos++;
                 // The window is matched with its oldest byte first: after writing slot i, the
                 // oldest byte sits at i+1, which is i - length + 1 modulo length.
                 if (areEqual(buffer, _boundaryBytes, i - buffer.Length + 1))
                 {
                     yield break;
                 }
-                // _pos is not advanced on the matching byte, so Position counts the primed window
-                // plus the bytes consumed before the match.
-                _pos++;
+            }
+
+            // The inner stream ended without a boundary: the bytes still in the window end the
+            // message, oldest first.
+            for (int j = 0; j < _len; j++)
+            {
+                yield return buffer[(_pos - _len + j) % buffer.Length];
             }
         }
         #endregion
