@@ -167,13 +167,12 @@ namespace Nordetra.Parsing.Mime
         /// </summary>
         private XmlDictionaryNode createText(Stream _stream, Dictionary<string, string> headers)
         {
-            // Encoding names are compared exactly as written, so "Base64" or "Quoted-Printable"
-            // fall through to plain text.
-            if (headers.ContainsKey(ContentTransferEncodingHeader) && headers[ContentTransferEncodingHeader] == "quoted-printable")
+            // Encoding names are case-insensitive in MIME, so "Base64" is "base64".
+            if (headers.ContainsKey(ContentTransferEncodingHeader) && headers[ContentTransferEncodingHeader].Equals("quoted-printable", StringComparison.OrdinalIgnoreCase))
             {
                 return CreateText(new StreamReader(new QuotedPrintableStream(_stream)).ReadToEnd());
             }
-            else if (headers.ContainsKey(ContentTransferEncodingHeader) && headers[ContentTransferEncodingHeader] == "base64")
+            else if (headers.ContainsKey(ContentTransferEncodingHeader) && headers[ContentTransferEncodingHeader].Equals("base64", StringComparison.OrdinalIgnoreCase))
             {
                 // The whole encoded part is read into a string and decoded in memory before the
                 // node is created.
@@ -270,9 +269,11 @@ namespace Nordetra.Parsing.Mime
                 }
 
                 // A nested multipart is recursed into with the same pass type. The multipart
-                // itself is never written out.
+                // itself is never written out. The part's stream has read one boundary length
+                // ahead of the headers, so the recursion starts that far back.
                 if (currentContentType.MediaType.StartsWith("multipart/"))
                 {
+                    _stream.Position -= boundaryAscii.Length;
                     foreach (var node in getNodes(headers, currentContentType, nodeType))
                     {
                         yield return node;
@@ -329,7 +330,7 @@ namespace Nordetra.Parsing.Mime
         private static XmlDictionaryNode.AttributeCollection getAttributes(Dictionary<string, string> headers, ContentDisposition contentDisposition)
         {
             XmlDictionaryNode.AttributeCollection attributes = new XmlDictionaryNode.AttributeCollection();
-            if (headers.ContainsKey(ContentTransferEncodingHeader) && headers[ContentTransferEncodingHeader] == "base64")
+            if (headers.ContainsKey(ContentTransferEncodingHeader) && headers[ContentTransferEncodingHeader].Equals("base64", StringComparison.OrdinalIgnoreCase))
             {
                 attributes.Add(new Tuple<XmlQualifiedName, string>(new XmlQualifiedName("format", "http://nordetra.com/pioneer/items"), "base64binary"));
             }

@@ -89,6 +89,45 @@ namespace Nordetra.Parsing.Tests
         }
 
         [Fact]
+        public void NestedAlternativeGivesEachBodyAndEncodingIgnoresCase()
+        {
+            var stream = Message(
+                "From: carl@example.org",
+                "Subject: Nested",
+                "Content-Type: multipart/mixed; boundary=\"outer-boundary-0001\"",
+                "",
+                "--outer-boundary-0001",
+                "Content-Type: multipart/alternative; boundary=\"alt2\"",
+                "",
+                "--alt2",
+                "Content-Type: text/plain",
+                "",
+                "Hello plain",
+                "--alt2",
+                "Content-Type: text/html",
+                "",
+                "<b>Hello</b>",
+                "--alt2--",
+                "",
+                "--outer-boundary-0001",
+                "Content-Type: application/octet-stream; name=\"x.bin\"",
+                "Content-Disposition: attachment; filename=\"x.bin\"",
+                "Content-Transfer-Encoding: Base64",
+                "",
+                "AQID",
+                "--outer-boundary-0001--",
+                "");
+
+            dynamic item = DynamicItem.CreateXmlObjectFromXml(new MimeXmlDictionaryReader(stream));
+
+            var bodies = ((IList)item.BodyCollection).Cast<XmlValue>().ToList();
+            Assert.Equal(new[] { "Hello plain", "<b>Hello</b>" }, bodies.Select(body => body.ToString()));
+            Assert.Equal(new[] { "text/plain", "text/html" }, bodies.Select(body => body.ContentType.MediaType));
+            var attachment = (MessageAttachment)Assert.Single((IList)item.AttachmentCollection);
+            Assert.Equal(new byte[] { 1, 2, 3 }, ((MemoryStream)attachment.GetStream()).ToArray());
+        }
+
+        [Fact]
         public void UnsupportedContentTypeAndForwardOnlyStreamAreRefused()
         {
             var image = Message("Content-Type: image/png", "", "x");
