@@ -1,5 +1,6 @@
 using System;
 using System.Dynamic;
+using System.Globalization;
 using Microsoft.CSharp.RuntimeBinder;
 using System.Runtime.CompilerServices;
 using System.Xml;
@@ -74,9 +75,8 @@ namespace Nordetra.Parsing
             {
                 try
                 {
-                    // Convert.ChangeType uses the current culture, so numeric formats may parse
-                    // differently on other machines.
-                    result = Convert.ChangeType(_value, binder.ReturnType);
+                    // XML values are culture-free, so "1.5" is one and a half on every machine.
+                    result = Convert.ChangeType(_value, binder.ReturnType, CultureInfo.InvariantCulture);
                     return true;
                 }
                 catch { }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using Microsoft.CSharp.RuntimeBinder;
 using Xunit;
@@ -15,6 +16,16 @@ namespace Nordetra.Parsing.Tests
             Assert.Equal(42, (int)(dynamic)new XmlValue("42"));
             Assert.Equal("text", (string)(dynamic)new XmlValue("text"));
             Assert.True(new XmlValue("42").Is<int>());
+            var culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                Assert.Equal(1.5, (double)(dynamic)new XmlValue("1.5"));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
             Assert.Throws<RuntimeBinderException>(() => (int)(dynamic)new XmlValue("abc"));
             Assert.False(new XmlValue("abc").Is<int>());
