@@ -189,7 +189,8 @@ namespace Nordetra.Parsing
         #region Implementation
         private static object CreateObjectFromXml(XmlDictionaryReader reader)
         {
-            // An element without a format attribute falls through to a plain value, not to entity.
+            // An element without a format attribute is a plain value, or an entity when it holds
+            // elements.
             var format = reader.GetAttribute(FormatAttributeName, Namespace);
             var contentType = getContentType(reader.GetAttribute(ContentTypeAttributeName, Namespace));
 
@@ -219,7 +220,18 @@ namespace Nordetra.Parsing
             }
 
             // move to the contents type reader
+            var start = reader.Depth;
             reader.Read();
+            if (format == null && reader.NodeType == XmlNodeType.Element && reader.Depth > start)
+            {
+                dynamic obj = new ExpandoObject();
+                do
+                {
+                    Add(obj, reader.LocalName, CreateObjectFromXml(reader));
+                }
+                while (reader.Read() && reader.Depth != start);
+                return obj;
+            }
             return new XmlValue(reader.ReadContentAsString(), contentType);
         }
 

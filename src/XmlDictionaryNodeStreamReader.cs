@@ -144,8 +144,12 @@ namespace Nordetra.Parsing
 
         public override bool MoveToElement()
         {
-            if (_currentNode is AttributeXmlDictionaryNode)
+            if (_currentNode is AttributeXmlDictionaryNode || _currentNode is AttributeValueXmlDictionaryNode)
+            {
+                _currentNode = _attributeElement;
+                _lastAttribute = null;
                 return true;
+            }
             else
                 return _currentNode.XmlNodeType == XmlNodeType.Element;
         }
@@ -435,6 +439,10 @@ namespace Nordetra.Parsing
                 }
             }
             _currentNode = node;
+            // Attributes are taken from the node just read, and MoveToNextAttribute starts at the
+            // first.
+            _attributeElement = node;
+            _lastAttribute = null;
             _readState = _eof ? ReadState.EndOfFile : ReadState.Interactive;
             return !_eof;
         }

@@ -235,9 +235,9 @@ namespace Nordetra.Parsing.Mime
             {
                 BoundaryStream stream = new BoundaryStream(boundaryAscii, _stream);
                 headers = readHeaders(stream);
-                // An empty header block means there is nothing left to read before the boundary,
-                // so the loop stops.
-                if (headers.Count == 0)
+                // Nothing read means the stream has ended, so the loop stops. A part with an empty
+                // header block is still read, as text/plain.
+                if (headers.Count == 0 && stream.Position == 0)
                 {
                     break;
                 }
@@ -270,13 +270,18 @@ namespace Nordetra.Parsing.Mime
 
                 // A nested multipart is recursed into with the same pass type. The multipart
                 // itself is never written out. The part's stream has read one boundary length
-                // ahead of the headers, so the recursion starts that far back.
+                // ahead of the headers, so the recursion starts that far back, after the nested
+                // prologue and first delimiter.
                 if (currentContentType.MediaType.StartsWith("multipart/"))
                 {
                     _stream.Position -= boundaryAscii.Length;
-                    foreach (var node in getNodes(headers, currentContentType, nodeType))
+                    dumpPrologue(currentContentType);
+                    if (checkForParts())
                     {
-                        yield return node;
+                        foreach (var node in getNodes(headers, currentContentType, nodeType))
+                        {
+                            yield return node;
+                        }
                     }
                 }
 

@@ -55,6 +55,17 @@ namespace Nordetra.Parsing.Tests
             Assert.Equal("a.bin", (string)file.Attribute("{" + Items + "}filename"));
             Assert.Equal("application/octet-stream", (string)file.Attribute("{" + Items + "}content-type"));
             Assert.Equal("AQID", file.Value);
+
+            var reader = new XmlObjectDictionaryReader(sample());
+            while (reader.Read() && reader.LocalName != "Address") { }
+            Assert.True(reader.MoveToAttribute("format", Items));
+            Assert.True(reader.MoveToElement());
+            Assert.Equal("Address", reader.LocalName);
+            reader.MoveToAttribute(0);
+            Assert.Equal("entity", reader.Value);
+            while (reader.Read() && reader.LocalName != "Tags") { }
+            Assert.True(reader.MoveToNextAttribute());
+            Assert.Equal("collection", reader.Value);
         }
 
         [Fact]
@@ -74,6 +85,11 @@ namespace Nordetra.Parsing.Tests
             Assert.Equal("application/octet-stream", file.ContentType.MediaType);
             Assert.Equal(new byte[] { 1, 2, 3 }, bytes(file));
             Assert.Equal(new byte[] { 4 }, bytes((MessageAttachment)item.Files[0]));
+
+            var plain = "<item xmlns='" + Items + "'><Person><Name>Ann</Name></Person><City>Oslo</City></item>";
+            dynamic person = DynamicItem.CreateXmlObjectFromXml(XmlDictionaryReader.CreateDictionaryReader(XmlReader.Create(new StringReader(plain))));
+            Assert.Equal("Ann", (string)person.Person.Name);
+            Assert.Equal("Oslo", (string)person.City);
 
             dynamic mail = DynamicItem.CreateXmlObjectFromXml(new MimeXmlDictionaryReader(MimeTests.Mixed()));
             Assert.Equal("anna@example.org", (string)mail.From);

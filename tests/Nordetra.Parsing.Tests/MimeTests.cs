@@ -89,7 +89,7 @@ namespace Nordetra.Parsing.Tests
         }
 
         [Fact]
-        public void NestedAlternativeGivesEachBodyAndEncodingIgnoresCase()
+        public void NestedAlternativeAfterPreambleGivesEachBodyAndEncodingIgnoresCase()
         {
             var stream = Message(
                 "From: carl@example.org",
@@ -99,6 +99,7 @@ namespace Nordetra.Parsing.Tests
                 "--outer-boundary-0001",
                 "Content-Type: multipart/alternative; boundary=\"alt2\"",
                 "",
+                "This is a multi-part message in MIME format.",
                 "--alt2",
                 "Content-Type: text/plain",
                 "",
