@@ -162,25 +162,24 @@ namespace Nordetra.Parsing.Mime
         }
 
         /// <summary>
-        /// The parameter hides the _stream field. Callers in getNodes pass the part's bounded
-        /// stream here, not the whole message.
+        /// Callers in getNodes pass the part's bounded stream here, not the whole message.
         /// </summary>
-        private XmlDictionaryNode createText(Stream _stream, Dictionary<string, string> headers)
+        private XmlDictionaryNode createText(Stream stream, Dictionary<string, string> headers)
         {
             // Encoding names are case-insensitive in MIME, so "Base64" is "base64".
             if (headers.ContainsKey(ContentTransferEncodingHeader) && headers[ContentTransferEncodingHeader].Equals("quoted-printable", StringComparison.OrdinalIgnoreCase))
             {
-                return CreateText(new StreamReader(new QuotedPrintableStream(_stream)).ReadToEnd());
+                return CreateText(new StreamReader(new QuotedPrintableStream(stream)).ReadToEnd());
             }
             else if (headers.ContainsKey(ContentTransferEncodingHeader) && headers[ContentTransferEncodingHeader].Equals("base64", StringComparison.OrdinalIgnoreCase))
             {
                 // The whole encoded part is read into a string and decoded in memory before the
                 // node is created.
-                return CreateBase64(new MemoryStream(Convert.FromBase64String(new StreamReader(_stream).ReadToEnd())));
+                return CreateBase64(new MemoryStream(Convert.FromBase64String(new StreamReader(stream).ReadToEnd())));
             }
             else
             {
-                return CreateText(new StreamReader(_stream).ReadToEnd());
+                return CreateText(new StreamReader(stream).ReadToEnd());
             }
         }
 
