@@ -24,10 +24,9 @@ namespace Nordetra.Parsing
         protected override IEnumerable<XmlDictionaryNode> GetNodes()
         {
             yield return this.CreateStartElement("item", "http://nordetra.com/pioneer/items");
-            var values = this.GetNodes(_item);
-            foreach (var value in values)
+            foreach (var value in this.GetNodes(_item))
             {
-                yield return (value);
+                yield return value;
             }
             yield return this.CreateEndElement();
         }
@@ -88,9 +87,9 @@ namespace Nordetra.Parsing
 
                     if (property.Value != null)
                     {
-                        foreach (var xnn in GetNodes((dynamic)property.Value))
+                        foreach (var node in GetNodes(property.Value))
                         {
-                            yield return (xnn);
+                            yield return node;
                         }
                     }
                     yield return this.CreateEndElement();
@@ -108,7 +107,7 @@ namespace Nordetra.Parsing
                     {
                         if (value is MessageAttachment)
                         {
-                            var attachment = (MessageAttachment)(value);
+                            var attachment = (MessageAttachment)value;
                             var atts2 = new XmlDictionaryNode.AttributeCollection();
                             atts2.Add(this.getFormatAttribute("base64binary"));
                             atts2.Add(this.getAttribute("filename", attachment.FileName));
