@@ -383,8 +383,7 @@ namespace Nordetra.Parsing
 
         public override XmlNodeType MoveToContent()
         {
-            var previous = base.MoveToContent();
-            return previous;
+            return base.MoveToContent();
         }
 
         /// <summary>
@@ -582,12 +581,12 @@ namespace Nordetra.Parsing
             else
             {
                 _nodeStack.Pop();
-                var nel = _nodeStack.Pop();
-                if (nel.XmlNodeType == XmlNodeType.Element)
+                var parent = _nodeStack.Pop();
+                if (parent.XmlNodeType == XmlNodeType.Element)
                 {
-                    _nodeStack.Push(nel);
+                    _nodeStack.Push(parent);
                     _nodeStack.Push(el);
-                    return XmlDictionaryNode.CreateElementEnd(el.Prefix, nel.LocalName, nel.Namespace);
+                    return XmlDictionaryNode.CreateElementEnd(el.Prefix, parent.LocalName, parent.Namespace);
                 }
                 else
                 {
